@@ -1,0 +1,13 @@
+/*
+ * Lists the kinds of operation that a backup status change reports.
+ */
+namespace LocalFileBackupPlugin
+{
+    public enum BackupAction
+    {
+        Archive,
+        Restore,
+        TransferRemote,
+        TransferLocal
+    }
+}

@@ -1,0 +1,55 @@
+/*
+ * Declares native interop for Unix: a sequentially laid out timestamp of seconds and nanoseconds,
+ * executable permission bit flags and a libc statx import. Here StatxException aliases
+ * PlatformNotSupportedException, whereas LocalFileBackup.cs aliases it to System.Exception.
+ */
+using Ionic.Zlib;
+using ModuleShared;
+using System;
+
+using Amazon.S3;
+using Amazon;
+using Amazon.S3.Model;
+
+using FileManagerPlugin;
+using Ionic.Zip;
+using System.Runtime.InteropServices;
+using System.Security;
+
+using StatxException = System.PlatformNotSupportedException;
+
+namespace LocalFileBackupPlugin
+{
+    [StructLayout(LayoutKind.Sequential)]
+    public struct StatxTimeStamp
+    {
+        /// <summary>
+        /// Seconds since 1970-01-01 00:00:00, negative if before.
+        /// </summary>
+        public long Seconds;
+
+        /// <summary>
+        /// Nanoseconds since tv_sec
+        /// </summary>
+        public uint Nanoseconds;
+    }
+
+    [Flags]
+    internal enum LinuxFileMaskBits : short
+    {
+        S_IEXEC = 0x100,
+        S_IXGRP = 0x10,
+        S_IXOTH = 0x1,
+    }
+
+    internal static class NativeMethods
+    {
+        internal const string LIBC = "libc";
+        /// <summary>
+        /// SetLastError keeps errno available through Marshal.GetLastWin32Error after a failed
+        /// call.
+        /// </summary>
+        [DllImport(LIBC, SetLastError = true)]
+        internal static extern int statx(int dirfd, string path, int flags, uint mask, out Statx data);
+    }
+}
