@@ -856,7 +856,7 @@ namespace LocalFileBackupPlugin
 
 				task.End(TaskState.Completed);
 
-				if (settings.Cloud.UseS3Storage && settings.Cloud.S3UploadMode == Settings.S3UploadModes.AfterBackup)
+				if (settings.Cloud.UseS3Storage && settings.Cloud.S3UploadMode == Settings.S3UtilisationMode.UploadAllBackups)
 					UploadToS3(manifest.Id);
 			}
 			catch (Exception e)
@@ -878,7 +878,7 @@ namespace LocalFileBackupPlugin
 			List<BackupManifest> ToDelete = new List<BackupManifest>();
 			
 			// Cycling is disabled, don't try to cycle.
-			if(settings.Limits.ReplacePolicy == Settings.BackupReplacePolicy.DoNotReplace)
+			if(settings.Limits.ReplacePolicy == Settings.BackupReplacePolicy.DoNothing)
 				return ToDelete;
 
 			var BackupList = Manifests.Where(m => !m.Value.Sticky && m.Value.StoredLocally).Select(kvp => kvp.Value).OrderBy(m => m.Timestamp).ToList();

@@ -34,6 +34,21 @@ namespace LocalFileBackupPlugin
         public uint Nanoseconds;
     }
 
+    /// <summary>
+    /// Linux's struct statx, as far as its stx_mode; Size spans the 256 bytes that the kernel writes.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Size = 256)]
+    public struct Statx
+    {
+        public uint Mask;
+        public uint BlockSize;
+        public ulong Attributes;
+        public uint HardLinks;
+        public uint Uid;
+        public uint Gid;
+        public ushort Mode;
+    }
+
     [Flags]
     internal enum LinuxFileMaskBits : short
     {
