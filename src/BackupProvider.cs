@@ -226,7 +226,7 @@ namespace LocalFileBackupPlugin
 				if (toRestore.StoredRemotely)
 				{
 					var fetchTask = tasks.CreateTask("Downloading from S3", "Fetching backup to restore...", false, true, false, null, false);
-					await DownloadFromS3Async(backup, settings.Cloud.S3BucketName, false).Invoke(fetchTask);
+					await DownloadFromS3Async(backup, settings.Cloud.S3BucketName.ToLowerInvariant().Replace("_", "-"), false).Invoke(fetchTask);
 					wasFetchedFromS3 = true;
 				}
 				else
@@ -828,7 +828,7 @@ namespace LocalFileBackupPlugin
 							if (platform.OS == SupportedOS.Linux && NativeMethods.statx(0, file.FullName, 0, 0, out var status) == 0)
 							{
 								// Stat, check for S_IXUSR
-								if ((status.Mode & 0x100) > 0)
+								if ((status.Mode & 0x40) > 0)
 									zipEntry.Comment = "AMP:unixflags:+x";
 							}
 						}
@@ -963,7 +963,7 @@ namespace LocalFileBackupPlugin
 
 			var client = GetS3Client();
 
-			await client.DeleteObjectAsync(settings.Cloud.S3BucketName, manifest.Filename);
+			await client.DeleteObjectAsync(settings.Cloud.S3BucketName.ToLowerInvariant().Replace("_", "-"), manifest.Filename);
 			manifest.StoredRemotely = false;
 
 			if (!manifest.StoredLocally)
