@@ -68,7 +68,7 @@ namespace LocalFileBackupPlugin.Tests
         {
             var (result, tasks) = await Call(api => api.TakeBackup(title, "", sticky));
             Assert.True(result.Status, result.Reason);
-            Assert.Equal(TaskState.Completed, tasks.Single().State);
+            Assert.All(tasks, t => Assert.Equal(TaskState.Completed, t.State));
             return Api.GetBackups().First();
         }
 
