@@ -75,6 +75,10 @@ namespace LocalFileBackupPlugin.Tests
             Assert.Equal("S3 Backups are not enabled.", instance.Api.UploadToS3(backup.Id).Reason);
             instance.Settings.Cloud.UseS3Storage = true;
             Assert.Equal("No such backup with this ID exists.", instance.Api.UploadToS3(Guid.NewGuid()).Reason);
+            var bucket = instance.Settings.Cloud.S3BucketName;
+            instance.Settings.Cloud.S3BucketName = "bad name";
+            Assert.StartsWith("The bucket name must only contain", instance.Api.UploadToS3(backup.Id).Reason);
+            instance.Settings.Cloud.S3BucketName = bucket;
 
             await Completed(instance, api => api.UploadToS3(backup.Id));
             Assert.True(instance.Api.GetBackups().Single().StoredRemotely);
