@@ -68,7 +68,6 @@ namespace Example
 
                 AMPSession.Current = isApi ? new AMPSession { Username = Environment.UserName } : null;
                 var result = method.Invoke(target, args);
-                AMPSession.Current = null;
                 if (result is Task task)
                 {
                     await task;
@@ -78,9 +77,12 @@ namespace Example
             }
             catch (Exception e)
             {
-                AMPSession.Current = null;
                 var cause = e is TargetInvocationException ? e.InnerException : e;
                 Console.WriteLine($"error {cause.GetType().Name}: {cause.Message}");
+            }
+            finally
+            {
+                AMPSession.Current = null;
             }
 
             foreach (var task in await Tasks.WaitFrom(firstTask))

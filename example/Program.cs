@@ -10,8 +10,9 @@ var host = new ExampleHost(Directory.GetCurrentDirectory());
 string line;
 while ((line = Console.ReadLine()) != null)
 {
-    if (line.Trim().Length == 0)
+    line = line.Trim();
+    if (line.Length == 0)
         continue;
-    Console.WriteLine("> " + line.Trim());
-    await host.Execute(line.Trim());
+    Console.WriteLine("> " + line);
+    await host.Execute(line);
 }

@@ -226,7 +226,7 @@ namespace LocalFileBackupPlugin
 				if (toRestore.StoredRemotely)
 				{
 					var fetchTask = tasks.CreateTask("Downloading from S3", "Fetching backup to restore...", false, true, false, null, false);
-					await DownloadFromS3Async(backup, settings.Cloud.S3BucketName.ToLowerInvariant().Replace("_", "-"), false).Invoke(fetchTask);
+					await DownloadFromS3Async(backup, S3BucketName, false).Invoke(fetchTask);
 					wasFetchedFromS3 = true;
 				}
 				else
@@ -364,7 +364,7 @@ namespace LocalFileBackupPlugin
 			// Automatically replace some characters in the bucket name that are bothersome, users have
 			// complained about how they've burned credits uploading a bazillion files to S3 because
 			// they forgot to remove illegal characters before.
-			string bucketName = settings.Cloud.S3BucketName.ToLowerInvariant().Replace("_", "-");
+			string bucketName = S3BucketName;
 			if (!bucketName.IsMatch("^[a-z0-9\\-\\.]+$"))
 				return RunningTask.FailureReason("The bucket name must only contain lower case letters (a-z), numbers (0-9), periods (.) and dashes (-).");
 
@@ -456,7 +456,7 @@ namespace LocalFileBackupPlugin
 			// Automatically replace some characters in the bucket name that are bothersome, users have
 			// complained about how they've burned credits uploading a bazillion files to S3 because
 			// they forgot to remove illegal characters before.
-			string bucketName = settings.Cloud.S3BucketName.ToLowerInvariant().Replace("_", "-");
+			string bucketName = S3BucketName;
 			if (!bucketName.IsMatch("^[a-z0-9\\-\\.]+$"))
 				return RunningTask.FailureReason("The bucket name must only contain lower case letters (a-z), numbers (0-9), periods (.) and dashes (-).");
 
@@ -536,6 +536,12 @@ namespace LocalFileBackupPlugin
 				}	
 			};
 		}
+
+		/// <summary>
+		/// The bucket name as every S3 call uses it: lower case, with "_" made "-".
+		/// </summary>
+		private string S3BucketName
+			=> settings.Cloud.S3BucketName.ToLowerInvariant().Replace("_", "-");
 
 		private AmazonS3Client GetS3Client()
 		{
@@ -963,7 +969,7 @@ namespace LocalFileBackupPlugin
 
 			var client = GetS3Client();
 
-			await client.DeleteObjectAsync(settings.Cloud.S3BucketName.ToLowerInvariant().Replace("_", "-"), manifest.Filename);
+			await client.DeleteObjectAsync(S3BucketName, manifest.Filename);
 			manifest.StoredRemotely = false;
 
 			if (!manifest.StoredLocally)

@@ -40,7 +40,7 @@ namespace LocalFileBackupPlugin.Tests
             var other = Directory.CreateDirectory(Path.Combine(instance.Folder, "other")).FullName;
             instance.Settings.Storage.OverrideOriginDirectory = true;
             instance.Settings.Storage.OriginDirectory = other;
-            File.WriteAllText(JsonConfigSerializer.PathFor<Settings>(instance.Folder), Newtonsoft.Json.JsonConvert.SerializeObject(instance.Settings));
+            instance.Save(instance.Settings);
             instance.Start();
 
             var list = instance.Api.GetBackups().ToDictionary(b => b.Id);

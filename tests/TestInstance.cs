@@ -31,9 +31,12 @@ namespace LocalFileBackupPlugin.Tests
             var settings = new Settings();
             settings.Storage.StorePath = Path.Combine(Folder, "Backups", "{InstanceName}");
             configure?.Invoke(settings);
-            File.WriteAllText(JsonConfigSerializer.PathFor<Settings>(Folder), JsonConvert.SerializeObject(settings, JsonConfigSerializer.Format));
+            Save(settings);
             Start();
         }
+
+        public void Save(Settings settings)
+            => File.WriteAllText(JsonConfigSerializer.PathFor<Settings>(Folder), JsonConvert.SerializeObject(settings, JsonConfigSerializer.Format));
 
         public void Start()
         {
