@@ -249,7 +249,10 @@ namespace LocalFileBackupPlugin
 			}
 
 			if (task.CancelPending)
+			{
 				task.End(TaskState.Cancelled);
+				return;
+			}
 
 			log.Activity($"Restoring Backup {toRestore.Name}");
 
@@ -374,7 +377,7 @@ namespace LocalFileBackupPlugin
 				{
 					log.Activity($"Uploading backup {toArchive.Name} to S3.");
 				
-					var client = GetS3Client();
+					using var client = GetS3Client();
 
 					var allBuckets = await client.ListBucketsAsync();
 					if (!allBuckets.Buckets.Any(b => b.BucketName == bucketName))
@@ -416,7 +419,7 @@ namespace LocalFileBackupPlugin
 					};
 					transferRequest.UploadProgressEvent += progressHandler;
 
-					var fs = new TransferUtility(client);
+					using var fs = new TransferUtility(client);
 					await fs.UploadAsync(transferRequest);
 					transferRequest.UploadProgressEvent -= progressHandler;
 
@@ -431,7 +434,6 @@ namespace LocalFileBackupPlugin
 
 					t.ProgressPercent = 100;
 					t.End(TaskState.Completed);
-					client = null;
 					filePath = null;
 					transferRequest = null;
 				}
@@ -472,7 +474,7 @@ namespace LocalFileBackupPlugin
 				{
 					log.Activity($"Downloading backup {toDownload.Name} from S3.");
 				
-					var client = GetS3Client();
+					using var client = GetS3Client();
 
 					var allBuckets = await client.ListBucketsAsync();
 					if (!allBuckets.Buckets.Any(b => b.BucketName == bucketName))
@@ -510,7 +512,7 @@ namespace LocalFileBackupPlugin
 					};
 					transferRequest.WriteObjectProgressEvent += progressHandler;
 
-					var fs = new TransferUtility(client);
+					using var fs = new TransferUtility(client);
 					await fs.DownloadAsync(transferRequest);
 					transferRequest.WriteObjectProgressEvent -= progressHandler;
 
@@ -525,7 +527,6 @@ namespace LocalFileBackupPlugin
 
 					t.ProgressPercent = 100;
 					t.End(TaskState.Completed);
-					client = null;
 					filePath = null;
 					transferRequest = null;
 				}
@@ -569,13 +570,12 @@ namespace LocalFileBackupPlugin
 				(TotalSize + newBackupSize) < settings.Limits.MaxTotalSizeMB ||
 
 				// We're above the limits, but we may be able to free space by cycling
-				(AccountForCycling && DeletingWouldAllowCycling());
+				(AccountForCycling && DeletingWouldAllowCycling(newBackupSize));
 		}
 
 		private void RemoveDeadBackups()
 		{
-			var orphaned = Manifests.Where(l => l.Value.StoredLocally && 
-			    !l.Value.StoredRemotely && 
+			var orphaned = Manifests.Where(l => !l.Value.StoredRemotely && 
 			    !File.Exists(Path.Combine(StorePath, l.Value.Filename))).ToList();
 			
 			
@@ -718,7 +718,7 @@ namespace LocalFileBackupPlugin
 			if (!MayTakeBackup(totalSizeMB, AccountForCycling: false))
 			{
 				log.Info("Cycling Backups...");
-				CycleBackups();
+				CycleBackups(totalSizeMB);
 			}
 
 			// Update our progress to show the file count
@@ -739,7 +739,7 @@ namespace LocalFileBackupPlugin
 			try
 			{
 				var BaseDir = new DirectoryInfo(SourcePath);
-				var zip = new ZipFile(BackupFile)
+				using var zip = new ZipFile(BackupFile)
 				{
 					ZipErrorAction = ZipErrorAction.InvokeErrorEvent,
 					UseZip64WhenSaving = Zip64Option.Always,
@@ -812,8 +812,11 @@ namespace LocalFileBackupPlugin
 						return;
 					}
 
-					if (!file.Exists)
+					if (!File.Exists(file.FullName))
+					{
 						log.Warning($"{file} was in original backup list but no longer exists. Skipping...");
+						continue;
+					}
 
 					string dir;
 					if(file.Directory.FullName.Length > BaseDir.FullName.Length)
@@ -879,7 +882,7 @@ namespace LocalFileBackupPlugin
 			}
 		}
 
-		private IEnumerable<BackupManifest> GetDeleteList()
+		private IEnumerable<BackupManifest> GetDeleteList(long newBackupSize)
 		{
 			List<BackupManifest> ToDelete = new List<BackupManifest>();
 			
@@ -914,21 +917,21 @@ namespace LocalFileBackupPlugin
 				// Only the oldest backup may be replaced; if that doesn't make enough room, delete nothing.
 				if (settings.Limits.ReplacePolicy == Settings.BackupReplacePolicy.ReplaceOldest)
 				{
-					if (CurrentBackupSize >= settings.Limits.MaxTotalSizeMB)
+					if (CurrentBackupSize + newBackupSize >= settings.Limits.MaxTotalSizeMB)
 						return new List<BackupManifest>();
 					else
 						return ToDelete;
 				}
 
 				// Loop until we have deleted enough backups to accommodate for a new one.
-			} while (CurrentBackupSize >= settings.Limits.MaxTotalSizeMB);
+			} while (CurrentBackupSize + newBackupSize >= settings.Limits.MaxTotalSizeMB);
 
 			return ToDelete;
 		}
 
-		private void CycleBackups()
+		private void CycleBackups(long newBackupSize)
 		{
-			foreach (var b in GetDeleteList())
+			foreach (var b in GetDeleteList(newBackupSize))
 			{
 				DeleteLocalBackup(b, true);
 			}
@@ -938,9 +941,9 @@ namespace LocalFileBackupPlugin
 		/// Determines if every non-sticky locally stored backup may be automatically deleted to make room
 		/// for a new backup. Returns false if it can't delete any.
 		/// </summary>
-		private bool DeletingWouldAllowCycling()
+		private bool DeletingWouldAllowCycling(long newBackupSize)
 		{
-			return GetDeleteList().Any();
+			return GetDeleteList(newBackupSize).Any();
 		}
 
 		private void AddManifest(BackupManifest manifest)
@@ -967,7 +970,7 @@ namespace LocalFileBackupPlugin
 			if (!manifest.StoredRemotely)
 				return new ActionResult(false, "Backup is not stored remotely.");
 
-			var client = GetS3Client();
+			using var client = GetS3Client();
 
 			await client.DeleteObjectAsync(S3BucketName, manifest.Filename);
 			manifest.StoredRemotely = false;

@@ -52,8 +52,8 @@ namespace LocalFileBackupPlugin
     [Flags]
     internal enum LinuxFileMaskBits : short
     {
-        S_IEXEC = 0x100,
-        S_IXGRP = 0x10,
+        S_IEXEC = 0x40,
+        S_IXGRP = 0x8,
         S_IXOTH = 0x1,
     }
 

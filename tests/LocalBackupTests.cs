@@ -101,15 +101,25 @@ namespace LocalFileBackupPlugin.Tests
             Assert.False(File.Exists(Path.Combine(instance.Store, oldest.Filename)));
 
             limits.MaxBackupCount = 28;
-            limits.MaxTotalSizeMB = 1;
+            limits.MaxTotalSizeMB = 3;
             var (_, tasks) = await instance.Call(api => api.TakeBackup("refused", "", false));
             Assert.Contains("total backup size limit", tasks.Single().Reason);
             Assert.Equal(3, instance.Api.GetBackups().Count());
 
             limits.ReplacePolicy = Settings.BackupReplacePolicy.KeepDeleting;
-            limits.MaxTotalSizeMB = 2;
+            limits.MaxTotalSizeMB = 3;
             var last = await instance.Take("last");
             Assert.Equal(new[] { last.Id, sticky.Id }, instance.Api.GetBackups().Select(b => b.Id));
+
+            // With the store inside the backed-up folder, the listed zip that cycling deletes is skipped.
+            instance.Settings.Storage.StorePath = Path.Combine(instance.App, "Backups");
+            instance.Save(instance.Settings);
+            instance.Start();
+            await instance.Take("first");
+            limits = instance.Settings.Limits;
+            limits.MaxBackupCount = 1;
+            var second = await instance.Take("second");
+            Assert.Equal(new[] { second.Id }, instance.Api.GetBackups().Select(b => b.Id));
         }
 
         [Fact]
