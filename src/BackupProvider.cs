@@ -837,7 +837,7 @@ namespace LocalFileBackupPlugin
 							if (platform.OS == SupportedOS.Linux && NativeMethods.statx(0, file.FullName, 0, 0, out var status) == 0)
 							{
 								// Stat, check for S_IXUSR
-								if ((status.Mode & 0x40) > 0)
+								if ((status.Mode & (int)LinuxFileMaskBits.S_IEXEC) > 0)
 									zipEntry.Comment = "AMP:unixflags:+x";
 							}
 						}
