@@ -1,22 +1,9 @@
 /*
  * Declares native interop for Unix: a sequentially laid out timestamp of seconds and nanoseconds,
- * executable permission bit flags and a libc statx import. Here StatxException aliases
- * PlatformNotSupportedException, whereas LocalFileBackup.cs aliases it to System.Exception.
+ * the statx result, executable permission bit flags and a libc statx import.
  */
-using Ionic.Zlib;
-using ModuleShared;
 using System;
-
-using Amazon.S3;
-using Amazon;
-using Amazon.S3.Model;
-
-using FileManagerPlugin;
-using Ionic.Zip;
 using System.Runtime.InteropServices;
-using System.Security;
-
-using StatxException = System.PlatformNotSupportedException;
 
 namespace LocalFileBackupPlugin
 {

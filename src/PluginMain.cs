@@ -8,26 +8,9 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq.Expressions;
-
-
-
-using ModuleShared;
-
-using Ionic.Zlib;
-using Ionic.Zip;
-using StatxException = System.Exception;
-
-
 using System.IO;
-
-using System.Collections;
-using Amazon.S3;
-using Amazon;
-using Amazon.S3.Model;
-using System.Runtime.InteropServices;
 using FileManagerPlugin;
-using System.Security;
+using ModuleShared;
 
 namespace LocalFileBackupPlugin
 {

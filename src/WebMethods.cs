@@ -8,18 +8,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Collections;
-
-using Newtonsoft.Json;
-
-using ModuleShared;
-using Ionic.Zlib;
-using Ionic.Zip;
-
-
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using System.Security;
+using ModuleShared;
 
 namespace LocalFileBackupPlugin
 {
