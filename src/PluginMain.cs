@@ -46,8 +46,6 @@ namespace LocalFileBackupPlugin
             // The wrapper type's namespace becomes the ModuleName stamped on every manifest that
             // TakeBackup creates.
             methods = new WebMethods(provider, app.GetType().Namespace, log, tasks);
-            this.app = app;
-            this.features = features;
 
             provider.BackupActionComplete += Provider_BackupActionComplete;
             provider.BackupActionStarting += Provider_BackupActionStarting;
