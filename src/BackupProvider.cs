@@ -207,11 +207,10 @@ namespace LocalFileBackupPlugin
 
 		public ActionResult RestoreBackup(BackupManifest toRestore, bool deleteFirst = false, RunningTask task = null)
 		{
-			var backup = toRestore;
 			Extensions.InvokeSafe(BackupActionStarting, this,
 				new BackupStatusChangeEventArgs(toRestore, BackupAction.Restore));
 
-			task ??= tasks.CreateTask("Restoring Backup", backup.Name, true, false, false, null, false);
+			task ??= tasks.CreateTask("Restoring Backup", toRestore.Name, true, false, false, null, false);
 			Task.Run(() => DoExtractBackup(toRestore, deleteFirst, task));
 
 			return task;
@@ -220,13 +219,12 @@ namespace LocalFileBackupPlugin
 		private async void DoExtractBackup(BackupManifest toRestore, bool deleteFirst, RunningTask task)
 		{
 			bool wasFetchedFromS3 = false;
-			var backup = toRestore;
 			if (!toRestore.StoredLocally)
 			{
 				if (toRestore.StoredRemotely)
 				{
 					var fetchTask = tasks.CreateTask("Downloading from S3", "Fetching backup to restore...", false, true, false, null, false);
-					await DownloadFromS3Async(backup, S3BucketName, false).Invoke(fetchTask);
+					await DownloadFromS3Async(toRestore, S3BucketName, false).Invoke(fetchTask);
 					wasFetchedFromS3 = true;
 				}
 				else
@@ -258,7 +256,7 @@ namespace LocalFileBackupPlugin
 
 			try
 			{
-				var BackupFile = Path.Combine(StorePath, backup.Filename);
+				var BackupFile = Path.Combine(StorePath, toRestore.Filename);
 				using (ZipFile zip = new ZipFile(BackupFile) {ZipErrorAction = ZipErrorAction.InvokeErrorEvent})
 				{
 					zip.ExtractProgress += (sender, e) =>
@@ -300,12 +298,12 @@ namespace LocalFileBackupPlugin
 
 				if (wasFetchedFromS3)
 				{
-					DeleteLocalBackup(backup, false);
+					DeleteLocalBackup(toRestore, false);
 				}
 			}
 			catch (Exception e)
 			{
-				log.Error($"Failed to extract backup {backup.Name}");
+				log.Error($"Failed to extract backup {toRestore.Name}");
 				log.WriteExceptionDebug(e);
 				task.End(TaskState.Failed, "Failed to extract backup: " + e.Message);
 				return;
