@@ -432,8 +432,6 @@ namespace LocalFileBackupPlugin
 
 					t.ProgressPercent = 100;
 					t.End(TaskState.Completed);
-					filePath = null;
-					transferRequest = null;
 				}
 				catch (Exception e)
 				{
@@ -525,8 +523,6 @@ namespace LocalFileBackupPlugin
 
 					t.ProgressPercent = 100;
 					t.End(TaskState.Completed);
-					filePath = null;
-					transferRequest = null;
 				}
 				catch (Exception e)
 				{
