@@ -271,12 +271,12 @@ namespace LocalFileBackupPlugin
 						switch (e.EventType)
 						{
 							case ZipProgressEventType.Extracting_AfterExtractEntry:
-								task.ProgressPercent = (int)(((float)e.EntriesExtracted / (float)e.EntriesTotal) * 100);
+								task.ProgressPercent = (int)(((float)e.EntriesExtracted / e.EntriesTotal) * 100);
 
 								if (platform.OS != SupportedOS.Linux || e.CurrentEntry.Comment != "AMP:unixflags:+x")
 									break;
 
-								if (ModuleShared.Utilities.RunUtility(ModuleShared.Utilities.UnixUtils.ChMod, $"+x \"{e.CurrentEntry.FileName}\"", SourcePath) != 0)
+								if (Utilities.RunUtility(Utilities.UnixUtils.ChMod, $"+x \"{e.CurrentEntry.FileName}\"", SourcePath) != 0)
 									log.Warning($"Failed to set executable flag for {e.CurrentEntry.FileName}");
 								break;
 
@@ -405,7 +405,7 @@ namespace LocalFileBackupPlugin
 					{
 						t.IsIndeterminate = false;
 						var progressTime = DateTime.UtcNow.Subtract(startTime);
-						var bytesSec = ((double)e.TransferredBytes) / progressTime.TotalSeconds;
+						var bytesSec = e.TransferredBytes / progressTime.TotalSeconds;
 
 						var ETA = (e.TotalBytes - e.TransferredBytes) / bytesSec;
 
@@ -496,7 +496,7 @@ namespace LocalFileBackupPlugin
 					{
 						t.IsIndeterminate = false;
 						var progressTime = DateTime.UtcNow.Subtract(startTime);
-						var bytesSec = ((double)e.TransferredBytes) / progressTime.TotalSeconds;
+						var bytesSec = e.TransferredBytes / progressTime.TotalSeconds;
 
 						var ETA = (e.TotalBytes - e.TransferredBytes) / bytesSec;
 
@@ -763,7 +763,7 @@ namespace LocalFileBackupPlugin
 							if (e.BytesTransferred == e.TotalBytesToTransfer)
 								previousBytesWritten = bytesWritten;
 
-							task.ProgressPercent = (int)(((float)bytesWritten / ((float)totalSize)) * 100);
+							task.ProgressPercent = (int)(((float)bytesWritten / totalSize) * 100);
 
 							var bytesSec = bytesWritten / (float)progressTime.TotalSeconds;
 							var ETA = (totalSize - bytesWritten) / bytesSec;
