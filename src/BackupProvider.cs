@@ -288,7 +288,7 @@ namespace LocalFileBackupPlugin
 						}
 					};
 
-					zip.ZipError += (__, e) =>
+					zip.ZipError += (sender, e) =>
 					{
 						e.Cancel = false;
 					};
