@@ -555,11 +555,11 @@ namespace LocalFileBackupPlugin
 
 		public bool MayTakeBackup(long newBackupSize, bool AccountForCycling = true)
 		{
-			var t = BackupList.Where(l => l.StoredLocally);
-			var TotalSize = t.Where(b => b.StoredLocally).Sum(b => b.TotalSizeBytes)/1024/1024;
+			var LocalBackups = BackupList.Where(l => l.StoredLocally);
+			var TotalSize = LocalBackups.Sum(b => b.TotalSizeBytes)/1024/1024;
 
 			// Below limit, free to proceed
-			return t.Count() < settings.Limits.MaxBackupCount &&
+			return LocalBackups.Count() < settings.Limits.MaxBackupCount &&
 				TotalSize < settings.Limits.MaxTotalSizeMB &&
 				(TotalSize + newBackupSize) < settings.Limits.MaxTotalSizeMB ||
 
