@@ -1028,32 +1028,10 @@ namespace LocalFileBackupPlugin
 
 			if (!Directory.Exists(StorePath))
 			{
-				try
-				{
-					Directory.CreateDirectory(StorePath);
-				}
-				catch
-				{
-					throw;
-				}
+				Directory.CreateDirectory(StorePath);
 			}
 
-			try
-			{
-				File.WriteAllText(StoreFile, ManifestStr);
-			}
-			catch (UnauthorizedAccessException)
-			{
-				throw;
-			}
-			catch (IOException)
-			{
-				throw;
-			}
-			catch
-			{
-				throw;
-			}
+			File.WriteAllText(StoreFile, ManifestStr);
 		}
 
 		#endregion
