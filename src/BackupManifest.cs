@@ -1,7 +1,6 @@
 using ModuleShared;
 using Newtonsoft.Json;
 using System;
-using System.Linq;
 
 namespace LocalFileBackupPlugin
 {
